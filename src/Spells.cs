@@ -81,7 +81,7 @@ namespace WC3Creatures
             // removes its stock visuals so only the spell's Fx shows.
             var clone = PrefabManager.Instance.CreateClonedPrefab(d.Id + "_proj", "GoblinShaman_projectile_fireball");
             Strip(clone);
-            var visual = Object.Instantiate(Fx.Prefab(d.Fx, d.FxScale, parent: true, looping: true), clone.transform, false);
+            var visual = Object.Instantiate(Fx.Prefab(d.Fx, d.FxScale, loop: true, sound: true), clone.transform, false);
             visual.name = "visual";
             var proj = clone.GetComponent<Projectile>();
             proj.m_visual = visual;
@@ -90,7 +90,7 @@ namespace WC3Creatures
             // before gravity.
             proj.m_ttl = 5f;
             proj.m_aoe = d.Radius;
-            var hitFx = d.HitFx != null ? Fx.Prefab(d.HitFx, d.HitScale, parent: false, looping: true) : null;
+            var hitFx = d.HitFx != null ? Fx.Prefab(d.HitFx, d.HitScale, loop: false, sound: true) : null;
             proj.m_hitEffects = Effects(hitFx);
             proj.m_hitWaterEffects = Effects(hitFx);
             var then = d.Then != null ? Def(d.Then) : null;
@@ -113,7 +113,7 @@ namespace WC3Creatures
             {
                 // When the zone follows the caster the visual is built parented so it moves with
                 // it.
-                var visual = Object.Instantiate(Fx.Prefab(d.Fx, d.FxScale, parent: d.FollowCaster, looping: true), clone.transform, false);
+                var visual = Object.Instantiate(Fx.Prefab(d.Fx, d.FxScale, loop: d.FollowCaster, sound: true), clone.transform, false);
                 visual.name = "visual";
             }
             var aoe = clone.GetComponent<Aoe>();
@@ -141,7 +141,7 @@ namespace WC3Creatures
             aoe.m_multiSpawnDistanceMin = d.MultiDistance * 0.4f;
             aoe.m_multiSpawnDistanceMax = d.MultiDistance;
             aoe.m_multiSpawnSpringDelayMax = d.MultiDelay;
-            aoe.m_hitEffects = Effects(d.HitFx != null ? Fx.Prefab(d.HitFx, d.HitScale, parent: false, looping: true) : null);
+            aoe.m_hitEffects = Effects(d.HitFx != null ? Fx.Prefab(d.HitFx, d.HitScale, loop: false, sound: true) : null);
             aoe.m_initiateEffect = new EffectList();
             var col = clone.GetComponent<SphereCollider>();
             // The trigger collider is kept the same size as the damage radius so contact and
@@ -188,7 +188,7 @@ namespace WC3Creatures
                 // summons around the caster cap at Count.
                 sa.m_maxSpawned = d.AtTarget ? Mathf.Max(1, d.Count) * 2 : Mathf.Max(1, d.Count);
                 sa.m_preSpawnDelay = d.SpawnDelay;
-                sa.m_preSpawnEffects = Effects(d.Fx != null ? Fx.Prefab(d.Fx, d.FxScale, parent: false, looping: true) : null);
+                sa.m_preSpawnEffects = Effects(d.Fx != null ? Fx.Prefab(d.Fx, d.FxScale, loop: false, sound: true) : null);
                 sa.m_spawnEffects = new EffectList();
                 // The landing impact reuses AoePrefab with a short 0.5 s zone built only from the
                 // damage, force and launch fields, registered as "<id>_impact".

@@ -1,0 +1,34 @@
+// The host's part: start the stand-in game, have the loader create the plugins, run frames and pass
+// each line typed on standard input to the game's console ("quit" or end of input stops it).
+using System.Collections.Concurrent;
+using System.Threading;
+using BepInEx.Bootstrap;
+using UnityEngine;
+
+public static class Host
+{
+    // the loader creates the plugins before the game's prefabs exist, as it does in the game
+    public static void Start()
+    {
+        Chainloader.Start(typeof(Jotunn.Main).Assembly, typeof(WC3Creatures.Plugin).Assembly);
+        Game.Boot();
+    }
+
+    public static void Main()
+    {
+        Start();
+        var lines = new BlockingCollection<string>();
+        new Thread(() =>
+        {
+            string line;
+            while ((line = System.Console.ReadLine()) != null && line.Trim() != "quit") lines.Add(line);
+            lines.CompleteAdding();
+        }) { IsBackground = true }.Start();
+        while (!lines.IsCompleted)
+        {
+            Frames.Step(0.05f);
+            while (lines.TryTake(out var line)) global::Console.instance.TryRunCommand(line);
+            Thread.Sleep(10);
+        }
+    }
+}
