@@ -62,7 +62,8 @@ namespace WC3Creatures
                 }
                 src = "embedded";
             }
-            var def = JsonConvert.DeserializeObject<DefFile>(json);
+            // Lists in the data replace the defaults (a Cost given in the data is the whole cost).
+            var def = JsonConvert.DeserializeObject<DefFile>(json, new JsonSerializerSettings { ObjectCreationHandling = ObjectCreationHandling.Replace });
             // Unlike the other lists, creatures get no empty fallback, so a file without
             // "creatures" leaves All null.
             All = def.creatures;

@@ -57,7 +57,7 @@ namespace WC3Creatures
             // not just the first.
             if (Built.TryGetValue(id, out var cached)) return cached;
             var def = Def(id);
-            if (def == null) { Plugin.Log.LogError($"spell {id} not defined"); return null; }
+            if (def == null) { Plugin.Log.LogError($"spell {id} not defined"); return Built[id] = null; }
             // "target" wraps its own AoE in a spawner; "summon" passes null because its spawner
             // takes the creature prefab instead; unknown kinds build nothing.
             GameObject built = def.Kind switch

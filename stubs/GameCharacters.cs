@@ -540,10 +540,13 @@ public class Projectile : MonoBehaviour
     {
         m_ttl -= Time.deltaTime;
         m_vel += Vector3.down * (m_gravity * Time.deltaTime);
+        var from = transform.position;
         transform.position += m_vel * Time.deltaTime;
         var ground = ZoneSystem.instance ? ZoneSystem.instance.GetGroundHeight(transform.position) : float.MinValue;
-        var victim = Character.GetAllCharacters().FirstOrDefault(c => c != m_owner && !c.IsDead()
-            && Vector3.Distance(c.GetCenterPoint(), transform.position) < 1f);
+        // the whole way flown this frame counts, so a fast projectile cannot pass through
+        var step = transform.position - from;
+        var victim = Character.GetAllCharacters().FirstOrDefault(c => c != m_owner && !c.IsDead() && Vector3.Distance(c.GetCenterPoint(),
+            from + step * Mathf.Clamp01(Vector3.Dot(c.GetCenterPoint() - from, step) / Mathf.Max(1e-6f, step.sqrMagnitude))) < 1f);
         if (victim || transform.position.y <= ground || m_ttl <= 0) OnHit(victim);
     }
 
