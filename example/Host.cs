@@ -17,17 +17,21 @@ public static class Host
     public static void Main()
     {
         Start();
-        var lines = new BlockingCollection<string>();
+        var lines = new ConcurrentQueue<string>();
         new Thread(() =>
         {
             string line;
-            while ((line = System.Console.ReadLine()) != null && line.Trim() != "quit") lines.Add(line);
-            lines.CompleteAdding();
+            while ((line = System.Console.ReadLine()) != null && line.Trim() != "quit") lines.Enqueue(line);
+            lines.Enqueue(null);
         }) { IsBackground = true }.Start();
-        while (!lines.IsCompleted)
+        while (true)
         {
             Frames.Step(0.05f);
-            while (lines.TryTake(out var line)) global::Console.instance.TryRunCommand(line);
+            while (lines.TryDequeue(out var line))
+            {
+                if (line == null) return;
+                global::Console.instance.TryRunCommand(line);
+            }
             Thread.Sleep(10);
         }
     }

@@ -100,6 +100,8 @@ public class ZDOMan
     }
 
     public void DestroyZDO(ZDO zdo) => m_objectsByID.Remove(zdo.m_uid);
+    internal IEnumerable<ZDO> Near(Vector3 p, float radius) =>
+        m_objectsByID.Values.Where(z => Vector3.Distance(z.GetPosition(), p) <= radius).ToList();
 
     // all at once: returns true when the scan is complete
     public bool GetAllZDOsWithPrefabIterative(string prefab, List<ZDO> zdos, ref int index)
@@ -125,6 +127,8 @@ public class ZNetScene : MonoBehaviour
 {
     public static ZNetScene instance;
     public List<GameObject> m_prefabs = new List<GameObject>();
+    internal readonly Dictionary<ZDO, ZNetView> m_instances = new Dictionary<ZDO, ZNetView>();
+    internal static ZDO s_initZDO;
 
     void Awake() => instance = this;
     void OnDestroy() { if (instance == this) instance = null; }
@@ -145,6 +149,21 @@ public class ZNetScene : MonoBehaviour
         UnityEngine.Object.Destroy(go);
     }
 
+    // objects that exist only as ZDOs get their instance once the player comes near
+    void Update()
+    {
+        var p = Player.m_localPlayer;
+        if (!p || ZDOMan.instance == null) return;
+        foreach (var zdo in ZDOMan.instance.Near(p.transform.position, 100f).Where(z => !m_instances.ContainsKey(z)))
+        {
+            var prefab = GetPrefab(zdo.GetPrefab());
+            if (!prefab) continue;
+            s_initZDO = zdo;
+            try { Instantiate(prefab, zdo.GetPosition(), zdo.GetRotation()); }
+            finally { s_initZDO = null; }
+        }
+    }
+
     public bool IsAreaReady(Vector3 point) => ZoneSystem.instance && ZoneSystem.instance.IsZoneGenerated(ZoneSystem.GetZone(point));
 }
 
@@ -157,11 +176,21 @@ public class ZNetView : MonoBehaviour
 
     void Awake()
     {
-        if (ZDOMan.instance == null) return;
-        var prefab = name.EndsWith("(Clone)") ? name.Substring(0, name.Length - 7) : name;
-        m_zdo = ZDOMan.instance.CreateNewZDO(transform.position, prefab.GetStableHashCode());
-        m_zdo.SetRotation(transform.rotation);
-        m_zdo.Persistent = m_persistent; m_zdo.Distant = m_distant; m_zdo.Type = m_type;
+        if (ZDOMan.instance == null || !ZNetScene.instance) return;
+        m_zdo = ZNetScene.s_initZDO;
+        if (m_zdo == null)
+        {
+            var prefab = name.EndsWith("(Clone)") ? name.Substring(0, name.Length - 7) : name;
+            m_zdo = ZDOMan.instance.CreateNewZDO(transform.position, prefab.GetStableHashCode());
+            m_zdo.SetRotation(transform.rotation);
+            m_zdo.Persistent = m_persistent; m_zdo.Distant = m_distant; m_zdo.Type = m_type;
+        }
+        ZNetScene.instance.m_instances[m_zdo] = this;
+    }
+
+    void OnDestroy()
+    {
+        if (m_zdo != null && ZNetScene.instance) ZNetScene.instance.m_instances.Remove(m_zdo);
     }
 
     void Update()
