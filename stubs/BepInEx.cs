@@ -52,8 +52,6 @@ namespace BepInEx.Logging
         public void LogInfo(object data) => Log(LogLevel.Info, data);
         public void LogWarning(object data) => Log(LogLevel.Warning, data);
         public void LogError(object data) => Log(LogLevel.Error, data);
-        public void LogDebug(object data) => Log(LogLevel.Debug, data);
-        public void LogMessage(object data) => Log(LogLevel.Message, data);
     }
 }
 
@@ -62,7 +60,6 @@ namespace BepInEx.Bootstrap
     // Creates each plugin of the given assemblies on one GameObject, dependencies first.
     public static class Chainloader
     {
-        public static readonly List<BaseUnityPlugin> Plugins = new List<BaseUnityPlugin>();
         public static GameObject ManagerObject;
 
         public static void Start(params Assembly[] assemblies)
@@ -78,7 +75,7 @@ namespace BepInEx.Bootstrap
                     ?? types[0];
                 types.Remove(next);
                 done.Add(next.GetCustomAttribute<BepInPlugin>().GUID);
-                Plugins.Add((BaseUnityPlugin)ManagerObject.AddComponent(next));
+                ManagerObject.AddComponent(next);
             }
         }
     }

@@ -200,16 +200,11 @@ namespace UnityEngine
         // bundle assets and the game's prefabs: never in the scene
         internal bool m_asset;
 
-        public GameObject() : this("New Game Object") { }
         public GameObject(string name)
         {
             this.name = name;
             Attach(new Transform());
             All.Add(this);
-        }
-        public GameObject(string name, params Type[] components) : this(name)
-        {
-            foreach (var t in components) AddComponent(t);
         }
 
         public int layer;
@@ -326,8 +321,6 @@ namespace UnityEngine
         public Transform transform => m_go.transform;
         public override string name { get => m_go.name; set => m_go.name = value; }
         public T GetComponent<T>() => m_go.GetComponent<T>();
-        public Component GetComponent(Type t) => m_go.GetComponent(t);
-        public Component GetComponent(string type) => m_go.GetComponent(type);
         public T[] GetComponents<T>() => m_go.GetComponents<T>();
         public T GetComponentInChildren<T>(bool includeInactive = false) => m_go.GetComponentInChildren<T>(includeInactive);
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) => m_go.GetComponentsInChildren<T>(includeInactive);
@@ -358,7 +351,6 @@ namespace UnityEngine
                 if (!value && m_enabledCalled) { m_enabledCalled = false; Frames.Call(this, "OnDisable"); }
             }
         }
-        public bool isActiveAndEnabled => enabled && m_go.activeInHierarchy;
     }
 
     public class MonoBehaviour : Behaviour { }
@@ -378,8 +370,6 @@ namespace UnityEngine
 
         public Transform parent { get => m_parent; set => SetParent(value, true); }
         public Transform root => m_parent == null ? this : m_parent.root;
-        public int childCount => Children.Count;
-        public Transform GetChild(int i) => Children[i];
         public IEnumerator GetEnumerator() => Children.ToList().GetEnumerator();
 
         public void SetParent(Transform p) => SetParent(p, true);
@@ -412,11 +402,8 @@ namespace UnityEngine
             set => localRotation = m_parent == null ? value : Quaternion.Inverse(m_parent.rotation) * value;
         }
         public Vector3 lossyScale => m_parent == null ? localScale : Vector3.Scale(m_parent.lossyScale, localScale);
-        public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value.x, value.y, value.z); }
-        public Vector3 localEulerAngles { get => localRotation.eulerAngles; set => localRotation = Quaternion.Euler(value.x, value.y, value.z); }
+        public Vector3 localEulerAngles => localRotation.eulerAngles;
         public Vector3 forward => rotation * Vector3.forward;
-        public Vector3 right => rotation * Vector3.right;
-        public Vector3 up => rotation * Vector3.up;
 
         public Vector3 TransformPoint(Vector3 p)
         {
@@ -430,14 +417,12 @@ namespace UnityEngine
             return new Vector3(Div(v.x, localScale.x), Div(v.y, localScale.y), Div(v.z, localScale.z));
         }
         static float Div(float a, float b) => b == 0 ? 0 : a / b;
-        public Vector3 TransformDirection(Vector3 d) => rotation * d;
 
         public void LookAt(Vector3 worldPosition)
         {
             var d = worldPosition - position;
             if (d.sqrMagnitude > 0) rotation = Quaternion.LookRotation(d);
         }
-        public void LookAt(Transform target) => LookAt(target.position);
 
         public Transform Find(string path)
         {
@@ -460,7 +445,6 @@ namespace UnityEngine
     public static class Time
     {
         public static float time, deltaTime, unscaledTime, unscaledDeltaTime, timeScale = 1f;
-        public static int frameCount;
     }
 
     // The frame the host drives: time, due destroys, Start and Update, then the cameras.
@@ -491,7 +475,6 @@ namespace UnityEngine
             Time.unscaledTime += dt;
             Time.deltaTime = dt * Time.timeScale;
             Time.time += Time.deltaTime;
-            Time.frameCount++;
             var live = GameObject.All.Where(g => g.InScene && g.activeInHierarchy)
                 .SelectMany(g => g.Components).Where(c => c.m_awoken).ToList();
             foreach (var c in live)
@@ -512,9 +495,6 @@ namespace UnityEngine
 
     public static class Debug
     {
-        public static void Log(object m) => System.Console.WriteLine(m);
-        public static void LogWarning(object m) => System.Console.WriteLine("Warning: " + m);
-        public static void LogError(object m) => System.Console.WriteLine("Error: " + m);
         public static void LogException(Exception e) => System.Console.WriteLine("Exception: " + e);
     }
 }

@@ -50,7 +50,6 @@ namespace UnityEngine
         public void SetTexture(string n, Texture t) => m_textures[n] = t;
         public Texture GetTexture(string n) => m_textures.TryGetValue(n, out var t) ? t : null;
         public void EnableKeyword(string k) => m_keywords.Add(k);
-        public void DisableKeyword(string k) => m_keywords.Remove(k);
         public bool IsKeywordEnabled(string k) => m_keywords.Contains(k);
     }
 
@@ -162,7 +161,6 @@ namespace UnityEngine
         public float time = 5f, widthMultiplier = 1f, minVertexDistance = 0.1f;
         public Color startColor = Color.white, endColor = Color.white;
         readonly List<Vector3> m_points = new List<Vector3>();
-        public int positionCount => m_points.Count;
         public void Clear() => m_points.Clear();
         void Update()
         {
@@ -210,7 +208,6 @@ namespace UnityEngine
         float m_time;
         public bool isPlaying => m_playing;
         public void Play() { m_playing = clip; m_time = 0; }
-        public void Stop() => m_playing = false;
         void Update()
         {
             if (!m_playing) return;
@@ -241,11 +238,6 @@ namespace UnityEngine
         public float radius = 0.5f, height = 2f;
         public Vector3 center;
         internal override Bounds LocalBounds => new Bounds(center, new Vector3(radius * 2, Math.Max(height, radius * 2), radius * 2));
-    }
-    public class MeshCollider : Collider
-    {
-        public Mesh sharedMesh;
-        internal override Bounds LocalBounds => sharedMesh ? sharedMesh.bounds : base.LocalBounds;
     }
 
     public struct RaycastHit
@@ -290,7 +282,6 @@ namespace UnityEngine
     {
         public delegate void CameraCallback(Camera cam);
         public static CameraCallback onPreCull;
-        public float fieldOfView = 60f;
     }
 
     public static class Resources

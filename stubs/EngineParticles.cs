@@ -112,7 +112,6 @@ namespace UnityEngine
 
         public bool isPlaying => m_playing;
         public int particleCount => m_ages.Count;
-        public float time => m_time;
 
         public void Play() { m_playing = true; m_time = 0; }
         public void Stop(bool withChildren = true, ParticleSystemStopBehavior stopBehavior = ParticleSystemStopBehavior.StopEmitting)

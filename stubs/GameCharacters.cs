@@ -67,7 +67,6 @@ public class HitData
     public DamageTypes m_damage;
     public Vector3 m_point, m_dir;
     public short m_toolTier;
-    public float m_pushForce;
     Character m_attacker;
 
     public void SetAttacker(Character attacker) => m_attacker = attacker;
@@ -283,7 +282,6 @@ public class Character : MonoBehaviour
     public float GetHealth() => m_hp;
     public float GetMaxHealth() => m_maxHealth;
     public bool IsDead() => m_dead;
-    public bool IsPlayer() => this is Player;
     public Vector3 GetVelocity() => m_velocity;
     public Vector3 GetCenterPoint()
     {
@@ -480,7 +478,6 @@ public class BaseAI : MonoBehaviour
     protected virtual void Awake() => m_character = GetComponent<Character>();
 
     public void SetHuntPlayer(bool hunt) => m_huntPlayer = hunt;
-    public bool IsAlerted() => m_alerted;
 
     protected void SetAlerted(bool alert)
     {

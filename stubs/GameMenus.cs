@@ -88,7 +88,6 @@ public class Localization
     string m_language = "English";
     readonly Dictionary<string, string> m_translations = new Dictionary<string, string>();
 
-    public List<string> GetLanguages() => new List<string> { "English", "Russian" };
     public string GetSelectedLanguage() => m_language;
 
     public void SetLanguage(string language)
@@ -138,7 +137,6 @@ public class PlayerProfile
 
     public string GetName() => m_playerName;
     public void SetName(string name) => m_playerName = name;
-    public string GetFilename() => m_filename;
 
     public bool Save()
     {

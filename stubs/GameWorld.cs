@@ -77,10 +77,8 @@ public class ZDO
     public void SetRotation(Quaternion rot) => m_rotation = rot;
     public void Set(int key, float value) => m_values[key] = value;
     public void Set(int key, long value) => m_values[key] = value;
-    public void Set(int key, string value) => m_values[key] = value;
     public float GetFloat(int key, float defaultValue = 0f) => m_values.TryGetValue(key, out var v) && v is float f ? f : defaultValue;
     public long GetLong(int key, long defaultValue = 0) => m_values.TryGetValue(key, out var v) && v is long l ? l : defaultValue;
-    public string GetString(int key, string defaultValue = "") => m_values.TryGetValue(key, out var v) && v is string s ? s : defaultValue;
 }
 
 public class ZDOMan
@@ -239,8 +237,6 @@ public class WorldGenerator
         if (d < 1000f) return Heightmap.Biome.Meadows;
         return Mathf.Sin((x + m_oz) * 0.004f) + Mathf.Cos((z + m_ox) * 0.004f) > 0 ? Heightmap.Biome.BlackForest : Heightmap.Biome.Meadows;
     }
-
-    public Heightmap.Biome GetBiome(Vector3 p) => GetBiome(p.x, p.z);
 }
 
 // 64 m zones, generated around the local player as it moves.
