@@ -98,6 +98,7 @@ public class ContentTests
         Assert.Equal(zig.m_category, TestGame.Prefab("WC3_Altar_Lich").GetComponent<Piece>().m_category);
         Assert.Equal(("piece_stonecutter", "Stone", 30), (zig.m_craftingStation.name, zig.m_resources.Single().m_resItem.name, zig.m_resources.Single().m_amount));
         Assert.Equal(2000f, zig.GetComponent<WearNTear>().m_health);
+        Assert.Equal(new Vector3(2.1f, 3f, 2.1f), zig.GetComponent<BoxCollider>().size);
         Assert.Equal("Ziggurat", Localization.instance.Localize(zig.m_name));
 
         var lair = TestGame.Prefab("WC3_Lair_Graveyard");
@@ -160,6 +161,29 @@ public class ContentTests
         {
             File.Delete(TestGame.BesidePlugin);
             Defs.Load();
+        }
+    }
+
+    [Fact]
+    public void VisualIsLiftedByAnExplicitOffsetOrItsModelsDipAndFlyersAreCentred()
+    {
+        var ghoul = TestGame.Prefab("WC3_Ghoul");
+        Defs.Models["TestDeep"] = new ModelInfo { zmin_m = -0.5f, height_m = 2f };
+        Defs.Models["TestShallow"] = new ModelInfo { zmin_m = -0.03f, height_m = 2f };
+        try
+        {
+            Assert.Equal(0.25f, Visuals.GroundOffset(ghoul, new CreatureDef { Model = "TestDeep", VisualOffsetY = 0.25f }));
+            Assert.Equal(0.5f, Visuals.GroundOffset(ghoul, new CreatureDef { Model = "TestDeep" }));
+            Assert.Equal(0f, Visuals.GroundOffset(ghoul, new CreatureDef { Model = "TestShallow" }));
+            Assert.Equal(0f, Visuals.GroundOffset(ghoul, new CreatureDef { Model = "NoInfo" }));
+            ghoul.GetComponent<Character>().m_flying = true;
+            Assert.Equal(-0.75f, Visuals.GroundOffset(ghoul, new CreatureDef { Model = "TestDeep" }));
+        }
+        finally
+        {
+            ghoul.GetComponent<Character>().m_flying = false;
+            Defs.Models.Remove("TestDeep");
+            Defs.Models.Remove("TestShallow");
         }
     }
 
