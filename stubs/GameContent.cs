@@ -15,17 +15,14 @@ public class Game : MonoBehaviour
 
     void Awake() => instance = this;
 
-    static Shader s_creature, s_additive, s_blend;
     static Material s_mat, s_fxMat;
 
     public static void Boot()
     {
         new GameObject("Console").AddComponent<Console>();
-        s_creature = new Shader("Custom/Creature", "_MainTex", "_Color", "_Cutoff", "_Glossiness", "_Metallic");
-        s_additive = new Shader("Legacy Shaders/Particles/Additive", "_MainTex", "_TintColor");
-        s_blend = new Shader("Legacy Shaders/Particles/Alpha Blended", "_MainTex", "_TintColor");
-        s_mat = new Material(s_creature) { name = "vanilla" };
-        s_fxMat = new Material(s_additive) { name = "vanilla_fx" };
+        new Shader("Legacy Shaders/Particles/Alpha Blended", "_MainTex", "_TintColor");
+        s_mat = new Material(new Shader("Custom/Creature", "_MainTex", "_Color", "_Cutoff", "_Glossiness", "_Metallic")) { name = "vanilla" };
+        s_fxMat = new Material(new Shader("Legacy Shaders/Particles/Additive", "_MainTex", "_TintColor")) { name = "vanilla_fx" };
         var scene = new GameObject("_NetScene");
         var zs = scene.AddComponent<ZNetScene>();
         var db = scene.AddComponent<ObjectDB>();
