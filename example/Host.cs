@@ -1,6 +1,7 @@
 // The host's part: start the stand-in game, have the loader create the plugins, run frames and pass
 // each line typed on standard input to the game's console ("quit" or end of input stops it).
 using System.Collections.Concurrent;
+using System.Diagnostics;
 using System.Threading;
 using BepInEx.Bootstrap;
 using UnityEngine;
@@ -24,9 +25,12 @@ public static class Host
             while ((line = System.Console.ReadLine()) != null && line.Trim() != "quit") lines.Enqueue(line);
             lines.Enqueue(null);
         }) { IsBackground = true }.Start();
+        var clock = Stopwatch.StartNew();
         while (true)
         {
-            Frames.Step(0.05f);
+            // game time keeps pace with the clock: each frame advances by the time since the last
+            Frames.Step((float)clock.Elapsed.TotalSeconds);
+            clock.Restart();
             while (lines.TryDequeue(out var line))
             {
                 if (line == null) return;
