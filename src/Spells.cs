@@ -111,8 +111,8 @@ namespace WC3Creatures
             Strip(clone);
             if (d.Fx != null)
             {
-                // When the zone follows the caster the visual is built parented so it moves with
-                // it.
+                // When the zone follows the caster its visual loops, so it lasts as long as the
+                // zone that carries it.
                 var visual = Object.Instantiate(Fx.Prefab(d.Fx, d.FxScale, loop: d.FollowCaster, sound: true), clone.transform, false);
                 visual.name = "visual";
             }
