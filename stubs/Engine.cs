@@ -79,33 +79,30 @@ namespace UnityEngine
             if (!original) throw new ArgumentException("The Object you want to instantiate is null.");
             GameObject src = original as GameObject ?? (original as Component)?.gameObject;
             if (original is Material mat) return (T)(Object)new Material(mat) { name = mat.name + "(Clone)" };
+            var map = new Dictionary<object, object>(ReferenceEqualityComparer.Instance);
             if (src == null)
             {
-                var map0 = new Dictionary<object, object>(ReferenceEqualityComparer.Instance);
                 var copy = (Object)Activator.CreateInstance(original.GetType(), true);
-                CopyFields(original, copy, map0, false);
+                CopyFields(original, copy, map, false);
                 copy.name = original.name + "(Clone)";
                 return (T)copy;
             }
-            var map = new Dictionary<object, object>(ReferenceEqualityComparer.Instance);
             GameObject dst = CloneTree(src, map);
             foreach (var pair in map.ToList())
                 if (pair.Key is Component sc && !(sc is Transform)) CopyFields(sc, (Component)pair.Value, map, true);
             dst.name = src.name + "(Clone)";
             Transform t = dst.transform;
+            t.SetParentRaw(parent);
             if (pos.HasValue)
             {
-                t.SetParentRaw(parent);
                 t.position = pos.Value;
                 t.rotation = rot.Value;
             }
             else if (parent != null && worldStays)
             {
-                t.SetParentRaw(parent);
                 t.position = src.transform.position;
                 t.rotation = src.transform.rotation;
             }
-            else t.SetParentRaw(parent);
             GameObject.Activate(dst);
             return original is GameObject ? (T)(Object)dst : (T)map[original];
         }
@@ -232,14 +229,15 @@ namespace UnityEngine
         internal static void Activate(GameObject go)
         {
             if (!go.InScene || !go.activeInHierarchy) return;
-            foreach (var c in go.Components.ToList())
-            {
-                if (c.m_destroyed) continue;
-                if (!c.m_awoken) { c.m_awoken = true; Frames.Call(c, "Awake"); }
-                if (!c.m_enabledCalled && (!(c is Behaviour b) || b.enabled) && !c.m_destroyed)
-                { c.m_enabledCalled = true; Frames.Call(c, "OnEnable"); }
-            }
+            foreach (var c in go.Components.ToList()) if (!c.m_destroyed) Wake(c);
             foreach (var ch in go.transform.Children.ToList()) Activate(ch.gameObject);
+        }
+
+        static void Wake(Component c)
+        {
+            if (!c.m_awoken) { c.m_awoken = true; Frames.Call(c, "Awake"); }
+            if (!c.m_enabledCalled && (!(c is Behaviour b) || b.enabled) && !c.m_destroyed)
+            { c.m_enabledCalled = true; Frames.Call(c, "OnEnable"); }
         }
 
         internal static void Deactivate(GameObject go, bool check = true)
@@ -258,12 +256,7 @@ namespace UnityEngine
                 if (GetComponent(r.m_Type0) == null) AddComponent(r.m_Type0);
             var c = (Component)Activator.CreateInstance(t, true);
             Attach(c);
-            if (InScene && activeInHierarchy)
-            {
-                c.m_awoken = true;
-                Frames.Call(c, "Awake");
-                if (!c.m_destroyed && (!(c is Behaviour b) || b.enabled)) { c.m_enabledCalled = true; Frames.Call(c, "OnEnable"); }
-            }
+            if (InScene && activeInHierarchy) Wake(c);
             return c;
         }
 
