@@ -326,10 +326,7 @@ public class CharacterDrop : MonoBehaviour
         {
             if (Game.Rng.NextDouble() > d.m_chance) continue;
             int n = Game.Rng.Next(d.m_amountMin, d.m_amountMax + 1) * (d.m_levelMultiplier ? ch.GetLevel() : 1);
-            if (n <= 0) continue;
-            var go = Instantiate(d.m_prefab, transform.position + Vector3.up * 0.5f, Quaternion.identity);
-            var drop = go.GetComponent<ItemDrop>();
-            if (drop) drop.m_itemData.m_stack = n;
+            if (n > 0) Game.Drop(d.m_prefab, transform.position + Vector3.up * 0.5f, n);
         }
     }
 }
@@ -642,8 +639,7 @@ public class SpawnAbility : MonoBehaviour
             var prefab = m_spawnPrefab.Where(p => p).OrderBy(_ => Game.Rng.Next()).FirstOrDefault();
             if (!prefab) break;
             if (m_maxSpawned > 0 && Character.GetAllCharacters().Count(c => c.name == prefab.name + "(Clone)") >= m_maxSpawned) break;
-            var a = (float)(Game.Rng.NextDouble() * Math.PI * 2);
-            var pos = center + new Vector3(Mathf.Cos(a), 0, Mathf.Sin(a)) * (float)(Game.Rng.NextDouble() * m_spawnRadius);
+            var pos = center + Game.RandomDir() * (float)(Game.Rng.NextDouble() * m_spawnRadius);
             if (m_snapToTerrain && ZoneSystem.instance) pos.y = ZoneSystem.instance.GetGroundHeight(pos) + m_spawnGroundOffset;
             m_preSpawnEffects.Create(pos, Quaternion.identity);
             var go = Instantiate(prefab, pos, Quaternion.identity);

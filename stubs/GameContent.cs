@@ -11,6 +11,28 @@ public class Game : MonoBehaviour
 {
     public static Game instance;
     internal static readonly System.Random Rng = new System.Random(1);
+
+    // a random direction on the ground
+    internal static Vector3 RandomDir()
+    {
+        float a = (float)(Rng.NextDouble() * Math.PI * 2);
+        return new Vector3(Mathf.Cos(a), 0, Mathf.Sin(a));
+    }
+
+    // one of the entries, each as likely as its weight
+    internal static T Pick<T>(List<T> entries, Func<T, float> weight)
+    {
+        float roll = (float)Rng.NextDouble() * entries.Sum(weight);
+        foreach (var e in entries) if ((roll -= weight(e)) <= 0) return e;
+        return entries.LastOrDefault();
+    }
+
+    // an item prefab dropped with its stack size
+    internal static void Drop(GameObject item, Vector3 pos, int stack)
+    {
+        var drop = Instantiate(item, pos, Quaternion.identity).GetComponent<ItemDrop>();
+        if (drop) drop.m_itemData.m_stack = stack;
+    }
     public PlayerProfile m_playerProfile;
 
     void Awake() => instance = this;

@@ -199,7 +199,6 @@ public class FejdStartup : MonoBehaviour
 
     void ShowCharacterSelection()
     {
-        m_profiles ??= PlayerProfile.LoadAll();
         m_profileIndex = Mathf.Clamp(m_profileIndex, 0, Math.Max(0, m_profiles.Count - 1));
         m_characterSelectScreen.SetActive(true);
     }
@@ -212,7 +211,7 @@ public class FejdStartup : MonoBehaviour
         m_worlds = World.LoadAll();
     }
 
-    World FindWorld(string name) => (m_worlds ?? World.LoadAll()).FirstOrDefault(w => w.m_name == name);
+    World FindWorld(string name) => m_worlds.FirstOrDefault(w => w.m_name == name);
 
     public void OnWorldStart()
     {

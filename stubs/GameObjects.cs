@@ -99,9 +99,8 @@ public class OfferingBowl : MonoBehaviour
         inv.RemoveItem(name, m_bossItems);
         m_fuelAddedEffects.Create(transform.position, transform.rotation);
         m_spawnBossStartEffects.Create(transform.position, transform.rotation);
-        float a = (float)(Game.Rng.NextDouble() * Math.PI * 2);
-        float d = m_spawnBossMinDistance + (float)Game.Rng.NextDouble() * (m_spawnBossMaxDistance - m_spawnBossMinDistance);
-        var pos = transform.position + new Vector3(Mathf.Cos(a), 0, Mathf.Sin(a)) * d;
+        var pos = transform.position + Game.RandomDir()
+            * (m_spawnBossMinDistance + (float)Game.Rng.NextDouble() * (m_spawnBossMaxDistance - m_spawnBossMinDistance));
         if (ZoneSystem.instance) pos.y = ZoneSystem.instance.GetGroundHeight(pos);
         var boss = Instantiate(m_bossPrefab, pos, Quaternion.identity);
         if (m_alertOnSpawn) boss.GetComponent<MonsterAI>()?.SetHuntPlayer(true);
@@ -134,9 +133,7 @@ public class DropTable
         int n = Game.Rng.Next(m_dropMin, m_dropMax + 1);
         for (int i = 0; i < n && pool.Count > 0; i++)
         {
-            float roll = (float)Game.Rng.NextDouble() * pool.Sum(d => d.m_weight);
-            var pick = pool.FirstOrDefault(d => (roll -= d.m_weight) <= 0);
-            if (!pick.m_item) pick = pool[pool.Count - 1];
+            var pick = Game.Pick(pool, d => d.m_weight);
             if (m_oneOfEach) pool.Remove(pick);
             list.Add((pick.m_item, Game.Rng.Next(pick.m_stackMin, pick.m_stackMax + 1)));
         }
@@ -150,12 +147,7 @@ public class DropOnDestroyed : MonoBehaviour
 
     internal void OnDestroyed()
     {
-        foreach (var (item, stack) in m_dropWhenDestroyed.GetDropList())
-        {
-            var go = Instantiate(item, transform.position + Vector3.up, Quaternion.identity);
-            var drop = go.GetComponent<ItemDrop>();
-            if (drop) drop.m_itemData.m_stack = stack;
-        }
+        foreach (var (item, stack) in m_dropWhenDestroyed.GetDropList()) Game.Drop(item, transform.position + Vector3.up, stack);
     }
 }
 
@@ -205,11 +197,9 @@ public class SpawnArea : MonoBehaviour
         m_timer = 0;
         var mine = Character.GetAllCharacters().Where(c => m_prefabs.Any(s => s.m_prefab && c.name == s.m_prefab.name + "(Clone)")).ToList();
         if (mine.Count >= m_maxTotal || mine.Count(c => Vector3.Distance(c.transform.position, transform.position) <= m_nearRadius) >= m_maxNear) return;
-        float roll = (float)Game.Rng.NextDouble() * m_prefabs.Sum(s => s.m_weight);
-        var pick = m_prefabs.FirstOrDefault(s => (roll -= s.m_weight) <= 0) ?? m_prefabs.LastOrDefault();
+        var pick = Game.Pick(m_prefabs, s => s.m_weight);
         if (pick == null || !pick.m_prefab) return;
-        float a = (float)(Game.Rng.NextDouble() * Math.PI * 2);
-        var pos = transform.position + new Vector3(Mathf.Cos(a), 0, Mathf.Sin(a)) * m_spawnRadius;
+        var pos = transform.position + Game.RandomDir() * m_spawnRadius;
         if (ZoneSystem.instance) pos.y = ZoneSystem.instance.GetGroundHeight(pos);
         int level = pick.m_minLevel;
         while (level < pick.m_maxLevel && Game.Rng.NextDouble() * 100 < m_levelupChance) level++;
