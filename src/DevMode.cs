@@ -232,7 +232,7 @@ public class DevMode : MonoBehaviour
             // 'wc3state [radius]' reports whatever WC3 NPCs, corpses and drops are near the player.
             // For checking that revives and spawns actually worked.
             case "wc3state":
-                State(parts.Length > 1 ? float.Parse(parts[1]) : 40f);
+                State(parts.Length > 1 ? float.Parse(parts[1], System.Globalization.CultureInfo.InvariantCulture) : 40f);
                 return;
             case "wc3cam":
                 // Any first argument other than "off" turns the camera on. An unrecognised mode
@@ -422,7 +422,8 @@ public class DevMode : MonoBehaviour
             case "wc3pos":
             {
                 var ppos = Player.m_localPlayer;
-                ppos.transform.position += new Vector3(float.Parse(parts[1]), float.Parse(parts[2]), float.Parse(parts[3]));
+                ppos.transform.position += new Vector3(float.Parse(parts[1], System.Globalization.CultureInfo.InvariantCulture),
+                    float.Parse(parts[2], System.Globalization.CultureInfo.InvariantCulture), float.Parse(parts[3], System.Globalization.CultureInfo.InvariantCulture));
                 Out("moved to " + ppos.transform.position);
                 return;
             }
@@ -458,9 +459,7 @@ public class DevMode : MonoBehaviour
             case "wc3inv":
                 if (parts.Length > 1 && parts[1] == "off") InventoryGui.instance.Hide();
                 else InventoryGui.instance.Show(null, 1);
-                // Any argument at all is reported as closed, even though only "off" hides the
-                // screen.
-                Out("inventory " + (parts.Length > 1 ? "closed" : "open"));
+                Out("inventory " + (parts.Length > 1 && parts[1] == "off" ? "closed" : "open"));
                 return;
             // 'wc3buildmenu' shows the hammer with the WC3 tab selected, for spotting build pieces.
             case "wc3buildmenu":
@@ -740,7 +739,7 @@ public class DevMode : MonoBehaviour
                 // A high tool tier is given so the lair's minimum tool tier does not block the
                 // test hit.
                 var hit = new HitData { m_point = lair.transform.position + Vector3.up, m_dir = Vector3.forward, m_toolTier = 10 };
-                hit.m_damage.m_blunt = parts.Length > 1 ? float.Parse(parts[1]) : 100f;
+                hit.m_damage.m_blunt = parts.Length > 1 ? float.Parse(parts[1], System.Globalization.CultureInfo.InvariantCulture) : 100f;
                 hit.SetAttacker(pl);
                 lair.Damage(hit);
                 // Prints -1 when the lair has no ZDO. When health was never stored, the prefab's

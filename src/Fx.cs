@@ -490,6 +490,7 @@ namespace WC3Creatures
     /// <summary>Drives model materials' tint alpha through WC3 layer alpha curves.</summary>
     public class WC3FxAnim : MonoBehaviour
     {
+        [Serializable]
         public class Slot
         {
             public Renderer renderer;
@@ -514,6 +515,8 @@ namespace WC3Creatures
             _mats = _rs.Select(r => r.materials).ToArray(); // one allocation at spawn
             Apply(0f);
         }
+
+        void OnDestroy() { if (_mats != null) foreach (var ms in _mats) foreach (var m in ms) Destroy(m); }
 
         void Update()
         {

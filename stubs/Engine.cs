@@ -129,8 +129,8 @@ namespace UnityEngine
 
         static readonly Dictionary<(Type, bool), FieldInfo[]> FieldCache = new Dictionary<(Type, bool), FieldInfo[]>();
 
-        // serializedOnly: the fields a copy of a component takes (public or [SerializeField]);
-        // a plain class is copied whole.
+        // serializedOnly: the fields a copy of a component takes (public or [SerializeField], of a
+        // type that Serialized keeps); a plain class is copied whole.
         static FieldInfo[] Fields(Type t, bool serializedOnly)
         {
             if (FieldCache.TryGetValue((t, serializedOnly), out var fs)) return fs;
@@ -140,11 +140,22 @@ namespace UnityEngine
                 {
                     if (f.IsInitOnly && serializedOnly || f.IsLiteral) continue;
                     if (f.IsDefined(typeof(NonSerializedAttribute))) continue;
-                    if (serializedOnly && !f.IsPublic && !f.IsDefined(typeof(SerializeField))) continue;
+                    if (serializedOnly && (!f.IsPublic && !f.IsDefined(typeof(SerializeField)) || !Serialized(f.FieldType))) continue;
                     if (x == typeof(Component) || x == typeof(Behaviour) && f.Name != "m_enabled") continue;
                     list.Add(f);
                 }
             return FieldCache[(t, serializedOnly)] = list.ToArray();
+        }
+
+        // A field of a plain class or struct of the game's or the plug-in's own, or a list or
+        // array of them, is copied only when that type is [Serializable]; else the copy keeps the
+        // value its own initializer gives.
+        static bool Serialized(Type t)
+        {
+            if (t.IsArray) t = t.GetElementType();
+            else if (t.IsGenericType && t.GetGenericTypeDefinition() == typeof(List<>)) t = t.GetGenericArguments()[0];
+            return t.IsSerializable || typeof(Object).IsAssignableFrom(t)
+                || t.Namespace != null && (t.Namespace.StartsWith("System") || t.Namespace.StartsWith("UnityEngine"));
         }
 
         static void CopyFields(object from, object to, Dictionary<object, object> map, bool serializedOnly)

@@ -10,6 +10,7 @@ public class FxTests
     public FxTests() => TestGame.Ready();
 
     const string Def = @"{ ""name"": ""testfx"", ""duration"": 2, ""sounds"": [""testfx_boom""],
+      ""model"": true, ""materials"": { ""mat0"": { ""alpha"": [[0, 0], [0.2, 1], [1, 0]] } },
       ""emitters"": [ { ""node"": ""sparks"", ""speed"": 200, ""variation"": 0.25, ""latitude"": 30, ""lifespan"": 1, ""rate"": 10,
         ""rateCurve"": [[0, 10], [0.5, 30]], ""visCurve"": [[0, 1], [0.25, 0], [0.75, 1]], ""time"": 0.5, ""rows"": 1, ""cols"": 1,
         ""colors"": [[1,1,1],[1,0,0],[0,0,1]], ""alphas"": [255, 128, 0], ""scaling"": [10, 20, 5] },
@@ -25,6 +26,7 @@ public class FxTests
             using (var w = new StreamWriter(zip.CreateEntry("testfx_fx.json").Open())) w.Write(Def);
             zip.CreateEntry("testfx_tex0.png");
             zip.CreateEntry("testfx_boom.wav");
+            using (var w = new StreamWriter(zip.CreateEntry("wc3fxm_testfx.prefab").Open())) w.Write("ring: MeshRenderer");
         }
         return AssetBundle.LoadFromMemory(ms.ToArray());
     }
@@ -63,7 +65,14 @@ public class FxTests
         var looping = Object.Instantiate(Fx.Prefab("testfx", 2f, loop: true), Vector3.zero, Quaternion.identity);
         TestGame.Step(0.2f);
         Assert.True(once.transform.Find("pe_sparks").GetComponent<ParticleSystem>().particleCount > 0);
-        TestGame.Step(3.6f);
+        // the model layer's alpha track drives the copy's own material: rising early, then held
+        // at its last key (0) once the one-shot's duration is over
+        var ring = once.transform.Find("model/ring").GetComponent<MeshRenderer>();
+        Assert.InRange(ring.sharedMaterial.GetColor("_TintColor").a, 0.01f, 0.49f);
+        Assert.Equal(0.5f, prefab.transform.Find("model/ring").GetComponent<MeshRenderer>().sharedMaterial.GetColor("_TintColor").a);
+        TestGame.Step(2f);
+        Assert.Equal(0f, ring.sharedMaterial.GetColor("_TintColor").a);
+        TestGame.Step(1.6f);
         Assert.False(once);
         Assert.True(looping);
         Object.Destroy(looping);
