@@ -88,8 +88,8 @@ namespace WC3Creatures
                 ru["enemy_" + d.Id.ToLowerInvariant()] = d.NameRu ?? d.Name;
             }
             CustomLocalization loc = LocalizationManager.Instance.GetLocalization();
-            string lang = "English"; loc.AddTranslation(ref lang, en);
-            lang = "Russian"; loc.AddTranslation(ref lang, ru);
+            loc.AddTranslation("English", en);
+            loc.AddTranslation("Russian", ru);
         }
 
         private void AddCreatures()

@@ -175,7 +175,6 @@ namespace Jotunn.Entities
     {
         internal readonly Dictionary<string, Dictionary<string, string>> Translations = new Dictionary<string, Dictionary<string, string>>();
 
-        public void AddTranslation(ref string language, Dictionary<string, string> words) => AddTranslation(language, words);
         public void AddTranslation(string language, Dictionary<string, string> words)
         {
             if (!Translations.TryGetValue(language, out var d)) Translations[language] = d = new Dictionary<string, string>();
