@@ -19,8 +19,8 @@ public class DevMode : MonoBehaviour
 
     public static bool Requested(out string character, out string world)
     {
-        var a = System.Environment.GetCommandLineArgs();
-        int i = System.Array.IndexOf(a, "-wc3dev");
+        var a = Environment.GetCommandLineArgs();
+        int i = Array.IndexOf(a, "-wc3dev");
         // Positional arguments follow the switch, as in "-wc3dev <character> <world>". A token
         // that starts with '-' is taken as another switch, and the static default is used in its
         // place. This method only reports the names; it does not assign them to CharName or
@@ -188,7 +188,7 @@ public class DevMode : MonoBehaviour
                 // world without manual setup.
                 if (i < 0)
                 {
-                    var p = new global::PlayerProfile(CharName, FileHelpers.FileSource.Local);
+                    var p = new PlayerProfile(CharName, FileHelpers.FileSource.Local);
                     p.SetName(CharName);
                     p.Save();
                     profiles.Add(p);
@@ -367,17 +367,17 @@ public class DevMode : MonoBehaviour
             // and offers it.
             case "wc3offer":
             {
-                var plo = Player.m_localPlayer;
+                var pl = Player.m_localPlayer;
                 var bowl = FindObjectsByType<OfferingBowl>(FindObjectsSortMode.None)
-                    .OrderBy(b => Vector3.Distance(b.transform.position, plo.transform.position)).FirstOrDefault();
+                    .OrderBy(b => Vector3.Distance(b.transform.position, pl.transform.position)).FirstOrDefault();
                 if (!bowl) { Out("wc3offer: no altar"); return; }
-                var invo = plo.GetInventory();
+                var inv = pl.GetInventory();
                 string itemName = bowl.m_bossItem.gameObject.name;
                 // The full amount the altar asks for is added before offering, so the check does
                 // not depend on earlier inventory.
-                invo.AddItem(bowl.m_bossItem.gameObject, bowl.m_bossItems);
-                var held = invo.GetAllItems().FirstOrDefault(i => i.m_dropPrefab && i.m_dropPrefab.name == itemName);
-                bool used = held != null && bowl.UseItem(plo, held);
+                inv.AddItem(bowl.m_bossItem.gameObject, bowl.m_bossItems);
+                var held = inv.GetAllItems().FirstOrDefault(i => i.m_dropPrefab && i.m_dropPrefab.name == itemName);
+                bool used = held != null && bowl.UseItem(pl, held);
                 Out($"offered {bowl.m_bossItems} x {itemName} at {bowl.name}: {used}");
                 return;
             }
@@ -387,13 +387,13 @@ public class DevMode : MonoBehaviour
             {
                 // Rings run from 20 to 200 m in 15 m steps, 13 rings in all. Each ring is tested
                 // at 12 headings 30 degrees apart, nearest ring first.
-                int ox = 20;
-                var pl0 = Player.m_localPlayer; var c0 = pl0.transform.position;
-                while (ox <= 200)
+                int ring = 20;
+                var pl = Player.m_localPlayer; var origin = pl.transform.position;
+                while (ring <= 200)
                 {
                     for (int a = 0; a < 360; a += 30)
                     {
-                        var p = c0 + Quaternion.Euler(0, a, 0) * Vector3.forward * ox;
+                        var p = origin + Quaternion.Euler(0, a, 0) * Vector3.forward * ring;
                         if (!ZoneSystem.instance.GetSolidHeight(p, out var h, 1000)) continue;
                         p.y = h;
                         // A spot is accepted when it is at least 1 m above water, has at most one
@@ -408,12 +408,12 @@ public class DevMode : MonoBehaviour
                         {
                             // The player is lifted 0.3 m above the found height so the landing is
                             // not inside the ground.
-                            pl0.TeleportTo(p + Vector3.up * 0.3f, pl0.transform.rotation, false);
+                            pl.TeleportTo(p + Vector3.up * 0.3f, pl.transform.rotation, false);
                             Out("open spot " + p);
                             return;
                         }
                     }
-                    ox += 15;
+                    ring += 15;
                 }
                 Out("wc3open: nothing found");
                 return;
@@ -421,17 +421,17 @@ public class DevMode : MonoBehaviour
             // 'wc3pos x y z' shifts the characters position, for reaching otherwise slippery terrain.
             case "wc3pos":
             {
-                var ppos = Player.m_localPlayer;
-                ppos.transform.position += new Vector3(float.Parse(parts[1], System.Globalization.CultureInfo.InvariantCulture),
+                var pl = Player.m_localPlayer;
+                pl.transform.position += new Vector3(float.Parse(parts[1], System.Globalization.CultureInfo.InvariantCulture),
                     float.Parse(parts[2], System.Globalization.CultureInfo.InvariantCulture), float.Parse(parts[3], System.Globalization.CultureInfo.InvariantCulture));
-                Out("moved to " + ppos.transform.position);
+                Out("moved to " + pl.transform.position);
                 return;
             }
             // 'wc3clear' removes leftover WC3 creatures and artifacts between test runs.
             case "wc3clear":
             {
-                foreach (var c2 in Character.GetAllCharacters().Where(c => c.name.StartsWith("WC3_")).ToList())
-                    c2.GetComponent<ZNetView>()?.Destroy();
+                foreach (var character in Character.GetAllCharacters().Where(c => c.name.StartsWith("WC3_")).ToList())
+                    character.GetComponent<ZNetView>()?.Destroy();
                 foreach (var pc in FindObjectsByType<Piece>(FindObjectsSortMode.None)
                              .Where(pc => pc.name.StartsWith("WC3_")).ToList())
                     pc.GetComponent<ZNetView>()?.Destroy();
@@ -444,14 +444,14 @@ public class DevMode : MonoBehaviour
             // 'wc3give' a prefab, or a prefix: 'wc3give WC3_Item_Mushroom_*' gives every match.
             case "wc3give":
             {
-                var inv10 = Player.m_localPlayer.GetInventory();
+                var inv = Player.m_localPlayer.GetInventory();
                 int n = parts.Length > 2 ? int.Parse(parts[2]) : 1; int given = 0;
                 // Without a trailing '*', the TrimEnd leaves the name unchanged and only an exact
                 // match is given.
-                var pfx10 = parts[1].TrimEnd('*');
+                var prefix = parts[1].TrimEnd('*');
                 foreach (var p in ZNetScene.instance.m_prefabs.Where(p => p && p.GetComponent<ItemDrop>()
-                             && (parts[1].EndsWith("*") ? p.name.StartsWith(pfx10) : p.name == parts[1])))
-                { inv10.AddItem(p, n); given++; }
+                             && (parts[1].EndsWith("*") ? p.name.StartsWith(prefix) : p.name == parts[1])))
+                { inv.AddItem(p, n); given++; }
                 Out($"gave {given} item types");
                 return;
             }
@@ -464,8 +464,8 @@ public class DevMode : MonoBehaviour
             // 'wc3buildmenu' shows the hammer with the WC3 tab selected, for spotting build pieces.
             case "wc3buildmenu":
             {
-                var plb = Player.m_localPlayer;
-                var inv = plb.GetInventory();
+                var pl = Player.m_localPlayer;
+                var inv = pl.GetInventory();
                 var hammer = inv.GetAllItems().FirstOrDefault(i => i.m_dropPrefab && i.m_dropPrefab.name == "Hammer");
                 if (hammer == null)
                 {
@@ -473,8 +473,8 @@ public class DevMode : MonoBehaviour
                     // After adding a hammer, Last is used because the new stack is appended.
                     hammer = inv.GetAllItems().Last(i => i.m_dropPrefab && i.m_dropPrefab.name == "Hammer");
                 }
-                if (!plb.IsItemEquiped(hammer)) plb.EquipItem(hammer);
-                var table = Traverse.Create(plb).Field("m_buildPieces").GetValue<PieceTable>();
+                if (!pl.IsItemEquiped(hammer)) pl.EquipItem(hammer);
+                var table = Traverse.Create(pl).Field("m_buildPieces").GetValue<PieceTable>();
                 // The piece table may only appear after the equip takes effect. That is why a
                 // second run can succeed.
                 if (!table) { Out("no piece table yet, run again"); return; }
@@ -524,11 +524,11 @@ public class DevMode : MonoBehaviour
             // 'wc3use' uses (consumes) an item from the local player's inventory, adding it first if missing.
             case "wc3use":
             {
-                var plu = Player.m_localPlayer;
-                var invu = plu.GetInventory();
-                var it = invu.GetAllItems().FirstOrDefault(i => i.m_dropPrefab && i.m_dropPrefab.name == parts[1]);
-                if (it == null) { invu.AddItem(ZNetScene.instance.GetPrefab(parts[1]), 1); it = invu.GetAllItems().First(i => i.m_dropPrefab && i.m_dropPrefab.name == parts[1]); }
-                plu.UseItem(invu, it, true);
+                var pl = Player.m_localPlayer;
+                var inv = pl.GetInventory();
+                var it = inv.GetAllItems().FirstOrDefault(i => i.m_dropPrefab && i.m_dropPrefab.name == parts[1]);
+                if (it == null) { inv.AddItem(ZNetScene.instance.GetPrefab(parts[1]), 1); it = inv.GetAllItems().First(i => i.m_dropPrefab && i.m_dropPrefab.name == parts[1]); }
+                pl.UseItem(inv, it, true);
                 Out("used " + parts[1]);
                 return;
             }
@@ -561,26 +561,26 @@ public class DevMode : MonoBehaviour
             // 'wc3item' dumps attack and projectile settings of items whose name contains the word.
             case "wc3item":
             {
-                var ids = new StringBuilder();
+                var sb = new StringBuilder();
                 foreach (var p in ObjectDB.instance.m_items
                              .Where(p => p && p.name.IndexOf(parts[1], StringComparison.OrdinalIgnoreCase) >= 0).Take(12))
                 {
                     var sh = p.GetComponent<ItemDrop>().m_itemData.m_shared;
                     var at = sh.m_attack;
-                    ids.Append($"{p.name}: type={sh.m_itemType} skill={sh.m_skillType} atk={at.m_attackType} anim={at.m_attackAnimation} proj={(at.m_attackProjectile ? at.m_attackProjectile.name : "-")} "
+                    sb.Append($"{p.name}: type={sh.m_itemType} skill={sh.m_skillType} atk={at.m_attackType} anim={at.m_attackAnimation} proj={(at.m_attackProjectile ? at.m_attackProjectile.name : "-")} "
                         + $"n={at.m_projectiles} vel={at.m_projectileVel} acc={at.m_projectileAccuracy} spawnOnTrigger={(at.m_spawnOnTrigger ? at.m_spawnOnTrigger.name : "-")} "
                         + $"eitr={at.m_attackEitr} hp%={at.m_attackHealthPercentage} st={at.m_attackStamina} aiRange={sh.m_aiAttackRange} aiMin={sh.m_aiAttackRangeMin} dmg={sh.m_damages.GetTotalDamage()}\n");
                     foreach (var proj in new[] { at.m_attackProjectile, at.m_spawnOnTrigger }.Where(g => g))
                     {
-                        ids.Append("   " + proj.name + ": " + string.Join(",", proj.GetComponents<Component>().Select(c => c.GetType().Name))
+                        sb.Append("   " + proj.name + ": " + string.Join(",", proj.GetComponents<Component>().Select(c => c.GetType().Name))
                             + " children=" + string.Join(",", proj.transform.Cast<Transform>().Select(t => t.name)) + "\n");
                         var pr = proj.GetComponent<Projectile>();
-                        if (pr) ids.Append($"   projectile spawnOnHit={(pr.m_spawnOnHit ? pr.m_spawnOnHit.name : "-")} ttl={pr.m_ttl} grav={pr.m_gravity} aoe={pr.m_aoe} hitFx={pr.m_hitEffects.m_effectPrefabs.Length}\n");
+                        if (pr) sb.Append($"   projectile spawnOnHit={(pr.m_spawnOnHit ? pr.m_spawnOnHit.name : "-")} ttl={pr.m_ttl} grav={pr.m_gravity} aoe={pr.m_aoe} hitFx={pr.m_hitEffects.m_effectPrefabs.Length}\n");
                         if (pr && pr.m_spawnOnHit)
-                            ids.Append("   spawnOnHit comps: " + string.Join(",", pr.m_spawnOnHit.GetComponents<Component>().Select(c => c.GetType().Name)) + "\n");
+                            sb.Append("   spawnOnHit comps: " + string.Join(",", pr.m_spawnOnHit.GetComponents<Component>().Select(c => c.GetType().Name)) + "\n");
                     }
                 }
-                Out("items\n" + ids);
+                Out("items\n" + sb);
                 return;
             }
             // 'wc3comp <prefab> <component>' dumps a component's public field values.
@@ -588,34 +588,34 @@ public class DevMode : MonoBehaviour
             {
                 // Lookup order is scene prefab, then item prefab, then the attack projectile of
                 // any item with that name.
-                var go2 = ZNetScene.instance.GetPrefab(parts[1]) ?? ObjectDB.instance.GetItemPrefab(parts[1])
+                var go = ZNetScene.instance.GetPrefab(parts[1]) ?? ObjectDB.instance.GetItemPrefab(parts[1])
                     ?? ObjectDB.instance.m_items.Select(i => i ? i.GetComponent<ItemDrop>()?.m_itemData.m_shared.m_attack.m_attackProjectile : null).FirstOrDefault(p => p && p.name == parts[1]);
-                var c = go2 ? go2.GetComponent(parts[2]) : null;
+                var c = go ? go.GetComponent(parts[2]) : null;
                 if (!c) { Out("wc3comp: not found"); return; }
-                var sc = new StringBuilder();
+                var sb = new StringBuilder();
                 foreach (var f in c.GetType().GetFields(System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Instance))
                 {
                     var v = f.GetValue(c);
                     string s = v is UnityEngine.Object uo ? (uo ? uo.name : "null")
                         : v is System.Collections.IEnumerable en && !(v is string) ? "[" + string.Join(",", en.Cast<object>().Take(6).Select(x => x is UnityEngine.Object o ? (o ? o.name : "null") : x?.ToString())) + "]"
                         : v?.ToString();
-                    sc.Append(f.FieldType.Name + " " + f.Name + " = " + s + "\n");
+                    sb.Append(f.FieldType.Name + " " + f.Name + " = " + s + "\n");
                 }
-                Out(parts[1] + "." + parts[2] + "\n" + sc);
+                Out(parts[1] + "." + parts[2] + "\n" + sb);
                 return;
             }
             // 'wc3fx' WC3_FX_<name> [radius] [distance] [loop]
             // Spawns an effect in front of the player and reports its emitter and renderer counts.
             case "wc3fx":
             {
-                var pf = Player.m_localPlayer;
-                float fr = parts.Length > 2 ? float.Parse(parts[2], System.Globalization.CultureInfo.InvariantCulture) : 2f;
-                float fd = parts.Length > 3 ? float.Parse(parts[3], System.Globalization.CultureInfo.InvariantCulture) : 6f;
-                bool fl = parts.Contains("loop");
-                var flat = Vector3.ProjectOnPlane(pf.GetLookDir(), Vector3.up).normalized;
-                var spot = pf.transform.position + flat * fd;
+                var pl = Player.m_localPlayer;
+                float scale = parts.Length > 2 ? float.Parse(parts[2], System.Globalization.CultureInfo.InvariantCulture) : 2f;
+                float dist = parts.Length > 3 ? float.Parse(parts[3], System.Globalization.CultureInfo.InvariantCulture) : 6f;
+                bool loop = parts.Contains("loop");
+                var flat = Vector3.ProjectOnPlane(pl.GetLookDir(), Vector3.up).normalized;
+                var spot = pl.transform.position + flat * dist;
                 spot.y = ZoneSystem.instance.GetGroundHeight(spot);
-                var pref = Fx.Prefab(parts[1], fr, fl, true);
+                var pref = Fx.Prefab(parts[1], scale, loop, true);
                 if (!pref) { Out("wc3fx: unknown " + parts[1] + "; have: " + string.Join(" ", Fx.Names)); return; }
                 var f = Instantiate(pref, spot, Quaternion.LookRotation(-flat));
                 // This fixed name is how wc3cam fx, wc3fxinfo and wc3fxclear find the spawned
@@ -750,7 +750,7 @@ public class DevMode : MonoBehaviour
             }
             default:
                 // Plain commands run as console commands, so real vanilla commands (spawn, tp, xp, goto...) work too.
-                if (Console.instance) ((Terminal)Console.instance).TryRunCommand(line, false, true);
+                if (Console.instance) Console.instance.TryRunCommand(line, false, true);
                 else Out("console not ready");
                 return;
         }
@@ -762,13 +762,13 @@ public class DevMode : MonoBehaviour
     /// </summary>
     private void State(float radius)
     {
-        Player p2 = Player.m_localPlayer;
-        if (!p2) { Out("state: no local player"); return; }
+        Player player = Player.m_localPlayer;
+        if (!player) { Out("state: no local player"); return; }
         var b = new StringBuilder();
-        b.Append($"player {p2.transform.position} hp {p2.GetHealth():0}/{p2.GetMaxHealth():0}\n");
-        foreach (var ch in Character.GetAllCharacters().Where(c => c != p2))
+        b.Append($"player {player.transform.position} hp {player.GetHealth():0}/{player.GetMaxHealth():0}\n");
+        foreach (var ch in Character.GetAllCharacters().Where(c => c != player))
         {
-            float d = Vector3.Distance(ch.transform.position, p2.transform.position);
+            float d = Vector3.Distance(ch.transform.position, player.transform.position);
             if (d > radius) continue;
             var anim = ch.GetComponentInChildren<Animator>();
             string clip = "-";
@@ -785,9 +785,9 @@ public class DevMode : MonoBehaviour
                 + $"vel={ch.GetVelocity().magnitude:0.0}\n");
         }
         foreach (var c in FindObjectsByType<WC3Corpse>(FindObjectsSortMode.None))
-            b.Append($"  corpse {c.name.Replace("(Clone)", "")} d={Vector3.Distance(c.transform.position, p2.transform.position):0.0}\n");
+            b.Append($"  corpse {c.name.Replace("(Clone)", "")} d={Vector3.Distance(c.transform.position, player.transform.position):0.0}\n");
         var drops = FindObjectsByType<ItemDrop>(FindObjectsSortMode.None)
-            .Where(i => Vector3.Distance(i.transform.position, p2.transform.position) < radius)
+            .Where(i => Vector3.Distance(i.transform.position, player.transform.position) < radius)
             .GroupBy(i => i.m_itemData.m_shared.m_name)
             .Select(g => $"{g.Key} x{g.Sum(i => i.m_itemData.m_stack)}");
         b.Append("  drops: " + string.Join(", ", drops) + "\n");
