@@ -198,7 +198,7 @@ namespace WC3Creatures
             var music = d.MusicFrom != null ? Jotunn.Managers.PrefabManager.Instance.GetPrefab(d.MusicFrom) : null;
             // Boss music is borrowed only when MusicFrom resolves to a prefab that has a Character
             // component. Otherwise the existing boss event stays.
-            if (music) { var l = music.GetComponent<Character>(); if (l != null) hum.m_bossEvent = l.m_bossEvent; }
+            if (music) { var source = music.GetComponent<Character>(); if (source != null) hum.m_bossEvent = source.m_bossEvent; }
 
             // Spell abilities are added before clone abilities, whatever their order in the data.
             foreach (var a in d.Abilities.Where(x => x.Spell != null))
@@ -285,13 +285,13 @@ namespace WC3Creatures
 
             // Offering and summon effects are copied from the vanilla deer altar when it is
             // present. Without it, the altar works silently.
-            var roll = Jotunn.Managers.PrefabManager.Instance.GetPrefab("offeraltar_deer")?
+            var deerBowl = Jotunn.Managers.PrefabManager.Instance.GetPrefab("offeraltar_deer")?
                 .GetComponentInChildren<OfferingBowl>(true);
-            if (roll)
+            if (deerBowl)
             {
-                bowl.m_fuelAddedEffects = roll.m_fuelAddedEffects;
-                bowl.m_spawnBossStartEffects = roll.m_spawnBossStartEffects;
-                bowl.m_spawnBossDoneffects = roll.m_spawnBossDoneffects;
+                bowl.m_fuelAddedEffects = deerBowl.m_fuelAddedEffects;
+                bowl.m_spawnBossStartEffects = deerBowl.m_spawnBossStartEffects;
+                bowl.m_spawnBossDoneffects = deerBowl.m_spawnBossDoneffects;
             }
 
             // This is the localization token, not resolved text, so the description embeds it for

@@ -356,7 +356,7 @@ namespace WC3Creatures
                 var rc = new AnimationCurve(keys.Select(p => new Keyframe(p.Key, p.Value)).ToArray());
                 // Infinite tangents make each rate hold until the next key, matching stepped keys
                 // instead of ramping between them.
-                for (var i = 0; i < rc.length; i++) AnimationUtility_Step(rc, i);
+                for (var i = 0; i < rc.length; i++) StepTangents(rc, i);
                 emission.rateOverTime = new ParticleSystem.MinMaxCurve(1f, rc);
             }
 
@@ -432,7 +432,7 @@ namespace WC3Creatures
                 // last life frame until the end.
                 if (decay != null && (decay[0] != 0 || decay[1] != 0)) AddRange(fc, decay, u, 1);
                 else fc.AddKey(new Keyframe(1, (life[1] + .99f) / frames));
-                for (var i = 0; i < fc.length; i++) AnimationUtility_Linear(fc, i);
+                for (var i = 0; i < fc.length; i++) LinearTangents(fc, i);
                 tsa.frameOverTime = new ParticleSystem.MinMaxCurve(1f, fc);
             }
 
@@ -471,12 +471,12 @@ namespace WC3Creatures
             }
         }
 
-        static void AnimationUtility_Step(AnimationCurve c, int i)
+        static void StepTangents(AnimationCurve c, int i)
         {
             var k = c[i]; k.inTangent = float.PositiveInfinity; k.outTangent = float.PositiveInfinity; c.MoveKey(i, k);
         }
 
-        static void AnimationUtility_Linear(AnimationCurve c, int i)
+        static void LinearTangents(AnimationCurve c, int i)
         {
             var k = c[i];
             // Each tangent is the slope to the neighbouring key, which gives straight lines

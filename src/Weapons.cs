@@ -46,13 +46,13 @@ namespace WC3Creatures
 
             // Recipe
             var reqs = new List<RequirementConfig>();
-            foreach (DropDef rr in w.Recipe)
+            foreach (DropDef r in w.Recipe)
             {
                 // Unknown ingredients are skipped with a warning, so the recipe may end up shorter
                 // than defined.
-                if (!PrefabManager.Instance.GetPrefab(rr.Item))
-                { Plugin.Log.LogWarning(w.Id + ": recipe item " + rr.Item + " not found, skipped"); continue; }
-                reqs.Add(new RequirementConfig(rr.Item, rr.Min, rr.UpgradeCost, true));
+                if (!PrefabManager.Instance.GetPrefab(r.Item))
+                { Plugin.Log.LogWarning(w.Id + ": recipe item " + r.Item + " not found, skipped"); continue; }
+                reqs.Add(new RequirementConfig(r.Item, r.Min, r.UpgradeCost, true));
             }
             // The localisation key is the lowercased id; name and description tokens both derive
             // from it.
@@ -89,9 +89,9 @@ namespace WC3Creatures
             // Inventory icon: bundle sprite first, Jotunn render as fallback.
             try
             {
-                Sprite fancy = Icons.Get(w.Model);
-                if (!fancy) fancy = RenderManager.Instance.Render(item.ItemPrefab, RenderManager.IsometricRotation);
-                if (fancy) sh.m_icons = new[] { fancy };
+                Sprite icon = Icons.Get(w.Model);
+                if (!icon) icon = RenderManager.Instance.Render(item.ItemPrefab, RenderManager.IsometricRotation);
+                if (icon) sh.m_icons = new[] { icon };
             }
             catch (Exception e) { Plugin.Log.LogWarning(w.Id + ": icon render failed: " + e.Message); }
 
