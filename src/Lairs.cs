@@ -193,9 +193,8 @@ namespace WC3Creatures
             Loc.Add(new Dictionary<string, string> {{ "piece_" + d.Id.ToLowerInvariant(), d.Name }},
                 new Dictionary<string, string> {{ "piece_" + d.Id.ToLowerInvariant(), d.NameRu ?? d.Name }});
 
-            var d2 = prefab.GetComponent<Destructible>();
             Plugin.Log.LogInfo("added lair " + d.Id + " (" + d.Biome + ", "
-                + (sa != null ? sa.m_prefabs.Count : 0) + " spawn types, destructible=" + (d2 != null)
+                + (sa != null ? sa.m_prefabs.Count : 0) + " spawn types, destructible=" + (dest != null)
                 + ", hover=" + (hover != null) + ", drop=" + (drop != null) + ")");
         }
     }

@@ -75,7 +75,7 @@ namespace WC3Creatures
             }
 
             CreatureManager.OnVanillaCreaturesAvailable += AddCreatures;
-            Jotunn.Managers.CommandManager.Instance.AddConsoleCommand(new LairCommand());
+            CommandManager.Instance.AddConsoleCommand(new LairCommand());
         }
 
         private void AddTranslations()

@@ -74,7 +74,7 @@ namespace WC3Creatures
             }).ToList();
             // The effect is registered with the item manager before being assigned as the equip
             // effect, so it is known to the game's object database.
-            Jotunn.Managers.ItemManager.Instance.AddStatusEffect(new CustomStatusEffect(se, false));
+            ItemManager.Instance.AddStatusEffect(new CustomStatusEffect(se, false));
             sh.m_equipStatusEffect = se;
 
             ItemManager.Instance.AddItem(item);

@@ -11,7 +11,6 @@ namespace WC3Creatures
     public static class Visuals
     {
         static readonly Dictionary<string, Shader> _shaders = new Dictionary<string, Shader>();
-        static Shader _creatureShader;
 
         /// <summary>Replace the character prefab visual with the converted WC3 model, keep Humanoid stats.</summary>
         public static void Swap(GameObject prefab, GameObject model, CreatureDef d)
@@ -97,7 +96,6 @@ namespace WC3Creatures
             // back to the default creature shader.
             if (!_shaders.TryGetValue(shaderName, out Shader sh) || !sh)
                 _shaders[shaderName] = sh = PrefabManager.Cache.GetPrefab<Shader>(shaderName) ?? PrefabManager.Cache.GetPrefab<Shader>("Custom/Creature");
-            _creatureShader = sh;
             foreach (Renderer r in vis.GetComponentsInChildren<Renderer>(true))
             {
                 Material[] mats = r.sharedMaterials;
@@ -106,12 +104,12 @@ namespace WC3Creatures
                     Material m = mats[i];
                     // With no shader found, every material is left as it came from the bundle,
                     // which the warning below reports.
-                    if (!m || !_creatureShader) continue;
+                    if (!m || !sh) continue;
                     Texture tex = m.mainTexture;
                     // Cutout is detected by keyword or by "cutout" in the material name, so
                     // alpha-tested textures keep their holes.
                     bool cut = m.IsKeywordEnabled("_ALPHATEST_ON") || m.name.Contains("cutout");
-                    Material nm = new Material(_creatureShader) { name = m.name + "_vh" };
+                    Material nm = new Material(sh) { name = m.name + "_vh" };
                     nm.SetTexture("_MainTex", tex);
                     if (cut) { nm.SetFloat("_Cutoff", 0.5f); nm.EnableKeyword("_ALPHATEST_ON"); }
                     nm.SetFloat("_Glossiness", 0f);
@@ -123,7 +121,7 @@ namespace WC3Creatures
                 // change the renderer.
                 r.sharedMaterials = mats;
             }
-            if (!_creatureShader) Plugin.Log.LogWarning(shaderName + " shader not found; keeping bundle shader");
+            if (!sh) Plugin.Log.LogWarning(shaderName + " shader not found; keeping bundle shader");
         }
 
         public static void SetCorpse(GameObject prefab, GameObject corpseModel, CreatureDef d)
