@@ -63,10 +63,10 @@ namespace WC3Creatures
             var parts = new List<string>();
             // Components of 0.5 or below are treated as noise and left out. An all-zero hit gives
             // an empty Kind.
-            void P(string n, float v) { if (v > 0.5f) parts.Add(n); }
-            P("blunt", d.m_blunt); P("slash", d.m_slash); P("pierce", d.m_pierce);
-            P("fire", d.m_fire); P("frost", d.m_frost); P("poison", d.m_poison);
-            P("lightning", d.m_lightning); P("spirit", d.m_spirit);
+            void Add(string n, float v) { if (v > 0.5f) parts.Add(n); }
+            Add("blunt", d.m_blunt); Add("slash", d.m_slash); Add("pierce", d.m_pierce);
+            Add("fire", d.m_fire); Add("frost", d.m_frost); Add("poison", d.m_poison);
+            Add("lightning", d.m_lightning); Add("spirit", d.m_spirit);
             return string.Join("+", parts);
         }
 

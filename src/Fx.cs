@@ -169,18 +169,18 @@ namespace WC3Creatures
 
             if (def.model)
             {
-                var gob = _bundle.LoadAsset<GameObject>("wc3fxm_" + name);
-                if (gob)
+                var asset = _bundle.LoadAsset<GameObject>("wc3fxm_" + name);
+                if (asset)
                 {
-                    var m = UnityEngine.Object.Instantiate(gob, go.transform, false);
+                    var m = UnityEngine.Object.Instantiate(asset, go.transform, false);
                     m.name = "model";
                     m.transform.localScale = Vector3.one * scale;
                     // Keep the animator running when off-screen.
                     var anim = m.GetComponent<Animator>();
                     if (anim) anim.cullingMode = AnimatorCullingMode.AlwaysAnimate;
-                    var wc3 = go.AddComponent<WC3FxAnim>();
-                    wc3.duration = Mathf.Max(.05f, def.duration);
-                    wc3.loop = looping;
+                    var fxAnim = go.AddComponent<WC3FxAnim>();
+                    fxAnim.duration = Mathf.Max(.05f, def.duration);
+                    fxAnim.loop = looping;
                     foreach (var rend in m.GetComponentsInChildren<Renderer>(true))
                     {
                         var mats = rend.sharedMaterials;
@@ -194,7 +194,7 @@ namespace WC3Creatures
                             def.materials.TryGetValue(layer, out fm);
                             var tex = Tex(name + "_" + layer);
                             mats[i] = Mat(tex, fm != null && AdditiveLayer(fm.filter));
-                            wc3.slots.Add(new WC3FxAnim.Slot
+                            fxAnim.slots.Add(new WC3FxAnim.Slot
                             {
                                 renderer = rend,
                                 index = i,

@@ -302,7 +302,7 @@ namespace WC3Creatures
             h.m_speed = d.WalkSpeed;
             // Reload passes the registered attack prefab explicitly, while first setup relies on
             // the default items.
-            attackPrefab = attackPrefab ? attackPrefab : (h.m_defaultItems.FirstOrDefault());
+            attackPrefab = attackPrefab ? attackPrefab : h.m_defaultItems.FirstOrDefault();
             if (attackPrefab)
             {
                 ItemDrop.ItemData.SharedData s = attackPrefab.GetComponent<ItemDrop>().m_itemData.m_shared;

@@ -40,20 +40,20 @@ namespace WC3Creatures
             int done = 0;
             // A sound is only applied when the matching AI or Humanoid component exists; done
             // counts only the sets actually applied.
-            if (Sfx(d.Model, "alert", vol) is GameObject a && ai)
+            if (Sfx(d.Model, "alert", vol) is GameObject alert && ai)
             {
-                Replace(ai.m_alertedEffects, a); done++;
+                Replace(ai.m_alertedEffects, alert); done++;
             }
-            if (Sfx(d.Model, "idle", vol) is GameObject i && ai)
+            if (Sfx(d.Model, "idle", vol) is GameObject idle && ai)
             {
-                Replace(ai.m_idleSound, i);
+                Replace(ai.m_idleSound, idle);
                 ai.m_idleSoundInterval = d.Boss ? 12f : 8f;
                 ai.m_idleSoundChance = 0.35f;
                 done++;
             }
-            if (Sfx(d.Model, "death", vol) is GameObject x && hum)
+            if (Sfx(d.Model, "death", vol) is GameObject death && hum)
             {
-                Replace(hum.m_deathEffects, x); done++;
+                Replace(hum.m_deathEffects, death); done++;
             }
             if (done > 0)
             {
@@ -84,10 +84,10 @@ namespace WC3Creatures
             string name = $"sfx_wc3_{model}_{cat}";
             // Sound prefabs are shared per model and category, so a second creature on the same
             // model reuses the first clone and its volume.
-            GameObject done = PrefabManager.Instance.GetPrefab(name);
-            if (done)
+            GameObject existing = PrefabManager.Instance.GetPrefab(name);
+            if (existing)
             {
-                return done;
+                return existing;
             }
             GameObject tpl = PrefabManager.Instance.GetPrefab(Templates[cat]);
             if (!tpl)

@@ -114,13 +114,13 @@ namespace WC3Creatures
             var go = s.Model != null && Icons.Bundle ? Icons.Bundle.LoadAsset<GameObject>("wc3w_" + s.Model) : null;
             if (go)
             {
-                var n = Weapons.Reskin(item.ItemPrefab, go, s.LengthMul);
+                var slots = Weapons.Reskin(item.ItemPrefab, go, s.LengthMul);
                 // Particle systems below the root are switched off so the base staff's gem effects
                 // do not float on the new mesh; the root's own system is left running.
                 foreach (var ps in item.ItemPrefab.GetComponentsInChildren<ParticleSystem>(true).Where(p => p.transform != item.ItemPrefab.transform))
                     ps.gameObject.SetActive(false);
                 foreach (var light in item.ItemPrefab.GetComponentsInChildren<Light>(true)) light.enabled = false;
-                Plugin.Log.LogInfo($"{s.Id}: WC3 mesh {s.Model} in {n} slots");
+                Plugin.Log.LogInfo($"{s.Id}: WC3 mesh {s.Model} in {slots} slots");
             }
             ItemManager.Instance.AddItem(item);
             Texts(s.Id, s.Name, s.NameRu, s.Description, s.DescriptionRu);
